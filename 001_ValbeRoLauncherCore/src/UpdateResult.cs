@@ -60,15 +60,15 @@ public sealed record UpdateResult
     public bool Playable { get; init; }
 
     /// <summary>Build the installed state now matches; unset if nothing was ever installed.</summary>
-    public string BuildId { get; init; }
+    public string? BuildId { get; init; }
 
     /// <summary>
     /// Version label of the installed build, kept alongside BuildId for display.
     /// </summary>
-    public string GameVersion { get; init; }
+    public string? GameVersion { get; init; }
 
     /// <summary>Process template (no placeholders) for the installed build; Launch formats it with user context.</summary>
-    public string EntryPath { get; init; }
+    public string? EntryPath { get; init; }
 
     /// <summary>Total bytes actually fetched (after reuse-by-hash), for the status line.</summary>
     public long BytesDownloaded { get; init; }
@@ -84,7 +84,7 @@ public sealed record UpdateResult
     /// </summary>
     public int FilesDeleted { get; init; }
 
-    /// <summary>Files that could not be reused from disk and were downloaded, chunk by chunk.</summary>
+    /// <summary>Files whose index entry no longer matched the disk, so they were hashed again.</summary>
     public int FilesHashed { get; init; }
 
     /// <summary>Set when Outcome is Failed or InvalidRelease; null otherwise.</summary>

@@ -1,6 +1,6 @@
 namespace TorleNix
 {
-    using TorleNix.Core;
+    using ValbeRo.Launcher.Core;
 
     /// <summary>
     /// What one launcher session concluded, and what that implies for the client: the

@@ -2,7 +2,7 @@ namespace TorleNix
 {
     using System;
 
-    using TorleNix.Core;
+    using ValbeRo.Launcher.Core;
 
     /// <summary>
     /// The launcher's status-line copy, derived from core state so the window renders values
@@ -16,10 +16,10 @@ namespace TorleNix
         public static string ForProgress(UpdateProgress progress) => progress.Phase switch
         {
             UpdatePhase.Connecting => UiText.Get("Connecting"),
-            UpdatePhase.Comparing => UiText.Format("Checking", progress.Done, progress.Total),
+            UpdatePhase.Checking => UiText.Format("Checking", progress.Done, progress.Total),
             UpdatePhase.Downloading => UiText.Format("Downloading", Megabytes(progress.Done), Megabytes(progress.Total)),
             UpdatePhase.Applying => UiText.Format("Applying", progress.Done, progress.Total),
-            UpdatePhase.SelfUpdating => UiText.Get("UpdatingLauncher"),
+            UpdatePhase.UpdatingLauncher => UiText.Get("UpdatingLauncher"),
             _ => string.Empty,
         };
 
@@ -53,7 +53,7 @@ namespace TorleNix
                 UpdateOutcome.Offline => UiText.Get(result.Playable ? "OfflinePlayable" : "OfflineNoInstall"),
                 UpdateOutcome.InvalidRelease => UiText.Get(result.Playable ? "InvalidReleasePlayable" : "InvalidRelease"),
                 UpdateOutcome.UnsafeInstallFolder => UiText.Get("UnsafeInstallFolder"),
-                UpdateOutcome.LauncherTooOld => UiText.Get("LauncherTooOld"),
+                UpdateOutcome.LauncherUpdateRequired => UiText.Get("LauncherTooOld"),
                 _ => UiText.Get(result?.Playable == true ? "FailedPlayable" : "Failed"),
             };
         }
