@@ -86,10 +86,10 @@ public sealed class Launcher
             // Everything is downloaded and checked before the first file in place is touched.
             var total = toFetch.Sum(f => f.Size);
             long fetched = 0;
-            Directory.CreateDirectory(staging);
             for (var i = 0; i < toFetch.Count; i++)
             {
                 var f = toFetch[i];
+                Directory.CreateDirectory(staging);
                 var before = fetched;
                 var (size, sha256) = await DownloadAsync(baseUri, f.Sha256, Path.Combine(staging, i.ToString()), done =>
                 {
