@@ -88,21 +88,17 @@ public sealed class Launcher
             long fetched = 0;
             for (var i = 0; i < toFetch.Count; i++)
             {
-                var f = toFetch[i];
                 Directory.CreateDirectory(staging);
                 var before = fetched;
-                var (size, sha256) = await DownloadAsync(baseUri, f.Sha256, Path.Combine(staging, i.ToString()), done =>
+                await DownloadAsync(baseUri, toFetch[i].Sha256, toFetch[i].Size, Path.Combine(staging, i.ToString()), done =>
                 {
                     fetched = before + done;
                     progress?.Invoke(new UpdateProgress(UpdatePhase.Downloading, fetched, total));
                 });
-                if (size != f.Size || sha256 != f.Sha256)
-                {
-                    throw new InvalidManifestException("downloaded " + f.Path + " does not match the release");
-                }
             }
 
-            if (toFetch.Count + strays.Count > 0)
+            var changed = toFetch.Count + strays.Count > 0;
+            if (changed)
             {
                 // Marked incomplete first, so an interrupted apply is never taken for an install.
                 index.Complete = false;
@@ -135,7 +131,7 @@ public sealed class Launcher
             index.GameVersion = ReleaseManifest.ShownGameVersion(manifest.GameVersion);
             index.Complete = true;
             index.Save(indexPath);
-            return Result(toFetch.Count + strays.Count == 0 ? UpdateOutcome.UpToDate : UpdateOutcome.Updated, index) with
+            return Result(changed ? UpdateOutcome.Updated : UpdateOutcome.UpToDate, index) with
             {
                 BytesDownloaded = fetched,
                 FilesWritten = toFetch.Count,
@@ -188,10 +184,9 @@ public sealed class Launcher
         var baseUri = settings.ResolveBaseUri(out var problem) ?? throw new InvalidOperationException(problem);
         var newPath = launcherPath + ".new";
         var oldPath = launcherPath + ".old";
-        var (size, sha256) = await DownloadAsync(baseUri, blob.Sha256, newPath, done =>
+        await DownloadAsync(baseUri, blob.Sha256, blob.Size, newPath, done =>
             progress?.Invoke(new UpdateProgress(UpdatePhase.UpdatingLauncher, done, blob.Size)));
-        if (size != blob.Size || sha256 != blob.Sha256
-            || PeImage.ReadX64FileVersion(newPath) is not { } version
+        if (PeImage.ReadX64FileVersion(newPath) is not { } version
             || LauncherVersion.Normalize(version) != LauncherVersion.Normalize(Version.Parse(blob.Version)))
         {
             File.Delete(newPath);
@@ -250,26 +245,35 @@ public sealed class Launcher
         return (toFetch, hashed);
     }
 
-    /// <summary>Streams objects/&lt;sha256&gt; into a file, giving its size and actual hash.</summary>
-    private async Task<(long Size, string Sha256)> DownloadAsync(Uri baseUri, string sha256, string path, Action<long> report)
+    /// <summary>
+    /// Streams objects/&lt;sha256&gt; into a file; a download whose size or hash differs is deleted
+    /// and refused.
+    /// </summary>
+    private async Task DownloadAsync(Uri baseUri, string sha256, long expectedSize, string path, Action<long> report)
     {
         using var response = await http.GetAsync(new Uri(baseUri, "objects/" + sha256), HttpCompletionOption.ResponseHeadersRead);
         response.EnsureSuccessStatusCode();
-        await using var source = await response.Content.ReadAsStreamAsync();
-        await using var target = File.Create(path);
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var buffer = new byte[81920];
         long size = 0;
-        int read;
-        while ((read = await source.ReadAsync(buffer)) > 0)
+        await using (var source = await response.Content.ReadAsStreamAsync())
+        await using (var target = File.Create(path))
         {
-            await target.WriteAsync(buffer.AsMemory(0, read));
-            hash.AppendData(buffer, 0, read);
-            size += read;
-            report(size);
+            var buffer = new byte[81920];
+            int read;
+            while ((read = await source.ReadAsync(buffer)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read));
+                hash.AppendData(buffer, 0, read);
+                size += read;
+                report(size);
+            }
         }
 
-        return (size, Convert.ToHexStringLower(hash.GetHashAndReset()));
+        if (size != expectedSize || Convert.ToHexStringLower(hash.GetHashAndReset()) != sha256)
+        {
+            File.Delete(path);
+            throw new InvalidManifestException("objects/" + sha256 + " does not match its size and hash");
+        }
     }
 
     private async Task<byte[]> GetBytesAsync(Uri baseUri, string relative)
