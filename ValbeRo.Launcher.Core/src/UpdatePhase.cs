@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace ValbeRo.Launcher.Core;
 
 /// <summary>Which stage of an update pass is currently running; drives the UI progress display.</summary>
