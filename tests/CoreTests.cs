@@ -1,3 +1,4 @@
+using System.Reflection.PortableExecutable;
 using ValbeRo.Launcher.Core;
 
 namespace TorleNix.Tests;
@@ -157,7 +158,7 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(new Version(1, 2, 3), LauncherVersion.Normalize(version!));
         Assert.Equal(new Version(1, 2, 0), LauncherVersion.Normalize(new Version(1, 2)));
 
-        File.WriteAllBytes(path, TestPe.Build(new Version(1, 2, 3, 4), machine: 0x14c));
+        File.WriteAllBytes(path, TestPe.Build(new Version(1, 2, 3, 4), machine: Machine.I386));
         Assert.Null(PeImage.ReadX64FileVersion(path));
         File.WriteAllText(path, "not an image");
         Assert.Null(PeImage.ReadX64FileVersion(path));

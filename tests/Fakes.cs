@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
+using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -71,7 +72,7 @@ internal static class TestPe
     /// A minimal PE image: headers, one .rsrc section with a version resource (type, name and
     /// language directories, a data entry, then VS_FIXEDFILEINFO).
     /// </summary>
-    public static byte[] Build(Version version, ushort machine = 0x8664)
+    public static byte[] Build(Version version, Machine machine = Machine.Amd64)
     {
         var image = new byte[0x300];
         void W16(int at, int value) => BinaryPrimitives.WriteUInt16LittleEndian(image.AsSpan(at), (ushort)value);
@@ -86,7 +87,7 @@ internal static class TestPe
         "MZ"u8.CopyTo(image);
         W32(60, 64);
         "PE\0\0"u8.CopyTo(image.AsSpan(64));
-        W16(68, machine);
+        W16(68, (int)machine);
         W16(70, 1);
         ".rsrc"u8.CopyTo(image.AsSpan(88));
         W32(100, 0x1000);

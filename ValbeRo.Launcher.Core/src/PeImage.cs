@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Reflection.PortableExecutable;
 
 namespace ValbeRo.Launcher.Core;
 
@@ -38,8 +39,8 @@ public static class PeImage
             return null;
         }
 
-        // 0x8664 is the x64 machine type; any other architecture gives null.
-        if (BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(pe + 4)) != 0x8664)
+        // Any architecture other than x64 gives null.
+        if (BinaryPrimitives.ReadUInt16LittleEndian(image.AsSpan(pe + 4)) != (ushort)Machine.Amd64)
         {
             return null;
         }
