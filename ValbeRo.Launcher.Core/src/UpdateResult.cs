@@ -32,11 +32,11 @@ public enum SelfUpdateKind
 {
     /// <summary>No self-update applies; continue with the normal game update flow.</summary>
     None,
-    /// <summary>A newer <c>launcher-latest.json</c> was linked; the launcher executable should replace itself.</summary>
+    /// <summary>The release links a newer launcher; the launcher executable should replace itself.</summary>
     Required,
     /// <summary>
     /// The installed version is older than <see cref="Launcher.MinSelfUpgradeableVersion"/>;
-    /// it cannot replace itself and drift could not complete — point the player at Setup.exe.
+    /// it cannot replace itself, so the update cannot complete — point the player at Setup.exe.
     /// </summary>
     Unavailable,
 }
@@ -67,7 +67,7 @@ public sealed record UpdateResult
     /// </summary>
     public string? GameVersion { get; init; }
 
-    /// <summary>Process template (no placeholders) for the installed build; Launch formats it with user context.</summary>
+    /// <summary>Full path of the installed build's entry file, which starts the game.</summary>
     public string? EntryPath { get; init; }
 
     /// <summary>Total bytes actually fetched (after reuse-by-hash), for the status line.</summary>
